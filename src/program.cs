@@ -400,7 +400,7 @@ namespace UploadTdpToServer
 
                 tdpFile = args[1];
                 // Trailing separators are stripped because relative entry names are cut at
-                // rootFolder + "\".
+                // rootFolder plus the platform's directory separator.
                 rootFolder = args[2].TrimEnd(new char[] { '/', '\\' });
                 bool deleteRootFile = false;
 
@@ -1426,10 +1426,7 @@ namespace UploadTdpToServer
                     {
                         //Option a - Root file is in Tdp Root foler - search for rootFilepath in Root folder using just the filename (rather than full path)
                         var possibleRootFilepath = Path.Combine(rootFolder, rootFilepath);
-                        // Path.Combine returns its second argument when that argument is rooted,
-                        // so this tests possibleRootFilepath itself whenever rootFolder is
-                        // absolute.
-                        if (!File.Exists(Path.Combine(rootFolder, possibleRootFilepath)))
+                        if (!File.Exists(possibleRootFilepath))
                         {
                             msg = string.Format("Root file '{0}' not found in root folder '{1}'", rootFilepath, rootFolder);
                         }
@@ -1471,9 +1468,9 @@ namespace UploadTdpToServer
                         foreach (string dir in Directory.EnumerateDirectories(rootFolder, "*", SearchOption.AllDirectories))
                         {
                             // Relative names rely on rootFolder having no trailing separator
-                            // (trimmed in Main) and on Windows '\' separators. "C:\R\sub\a.txt"
-                            // becomes "sub/a.txt".
-                            var entryName = dir.Replace(rootFolder + "\\", "").Replace('\\', '/') + "/";
+                            // (trimmed in Main). "R/sub/a" (or "C:\R\sub\a" on Windows)
+                            // becomes "sub/a/".
+                            var entryName = dir.Replace(rootFolder + Path.DirectorySeparatorChar, "").Replace('\\', '/') + "/";
                             zip.CreateEntry(entryName);
                             Console.WriteLine("  Added directory \"{0}\"", entryName);
                         }
@@ -1487,7 +1484,7 @@ namespace UploadTdpToServer
                                     && string.Compare(outputTdpFilepath, file, ignoreCase:true) != 0)
                             {
                                 //Replace slashes and remove the filepath leading to the root so that we have a valid path (uri) relative to the root, e.g. 'folder/filename.ext'
-                                var relativeFilepath = file.Replace(rootFolder + "\\", "").Replace('\\', '/');
+                                var relativeFilepath = file.Replace(rootFolder + Path.DirectorySeparatorChar, "").Replace('\\', '/');
                                 // An exact, case-sensitive path match, so the root file is only
                                 // recognised here when its path is spelled the same way as the
                                 // enumerated one.
@@ -1655,9 +1652,7 @@ namespace UploadTdpToServer
                 {
                     //Option a - Root file is in Tdp Root foler - search for rootFilepath in Root folder using just the filename (rather than full path)
                     var possibleRootFilepath = Path.Combine(rootFolder, rootFilepath);
-                    // As in MakeTdpFromFolderContents, Combine with an absolute rootFolder makes
-                    // this check possibleRootFilepath itself.
-                    if (!File.Exists(Path.Combine(rootFolder, possibleRootFilepath)))
+                    if (!File.Exists(possibleRootFilepath))
                     {
                         msg = string.Format("Root file '{0}' not found in root folder '{1}'", rootFilepath, rootFolder);
                     }
@@ -1718,7 +1713,7 @@ namespace UploadTdpToServer
                         }
 
                         //Replace slashes and remove the filepath leading to the root so that we have a valid path (uri) relative to the root, e.g. 'folder/filename.ext'
-                        var relativeFilepath = file.Replace(rootFolder + "\\", "").Replace('\\', '/');
+                        var relativeFilepath = file.Replace(rootFolder + Path.DirectorySeparatorChar, "").Replace('\\', '/');
 
                         //Create FileEntry
                         var fileElement = manifestDoc.CreateElement(string.Empty, "FileEntry", string.Empty);
