@@ -366,6 +366,16 @@ namespace UploadTdpToServer
                     }
                     Console.WriteLine();
 
+                    // As for uploadtdp, only credentials typed on the command line are saved.
+                    if (doLogin && saveLogon)
+                    {
+                        bool saveResult = SaveTesLoginToWindowsCredentialManagement(userEmail, userPassword, serverUrl);
+                        if (saveResult)
+                            Console.WriteLine("Saved credentials to Windows Credential Manager");
+                        else
+                            Console.WriteLine("Failed to save credentials to Windows Credential Manager");
+                    }
+
                     var uploadResult = UploadExp(expFilepath, serverUrl, userEmail, userPassword, expName, expDesc, expType, reqOutputs, props);
                     if (!uploadResult)
                         exeResult = 1;
@@ -894,9 +904,9 @@ namespace UploadTdpToServer
             Console.WriteLine("    [UserPassword]");
             Console.WriteLine("    <deleteexp>");
             Console.WriteLine("    <rememberme>");
-            Console.WriteLine("    </ExpName> [Value]");
-            Console.WriteLine("    </ExpDesc> [Value]");
-            Console.WriteLine("    </ExpType> [Value]");
+            Console.WriteLine("    </Name> [Value]");
+            Console.WriteLine("    </Desc> [Value]");
+            Console.WriteLine("    </Type> [Value]");
             Console.WriteLine("    </Output> [Value]");
             Console.WriteLine("    </PropName> [Value] </PropValue> [Value]");
             Console.WriteLine();
@@ -906,9 +916,9 @@ namespace UploadTdpToServer
             Console.WriteLine("    [ExpFilePath]");
             Console.WriteLine("    [ServerUrl]");
             Console.WriteLine("    <deleteexp>");
-            Console.WriteLine("    </ExpName> [Value]");
-            Console.WriteLine("    </ExpDesc> [Value]");
-            Console.WriteLine("    </ExpType> [Value]");
+            Console.WriteLine("    </Name> [Value]");
+            Console.WriteLine("    </Desc> [Value]");
+            Console.WriteLine("    </Type> [Value]");
             Console.WriteLine("    </Output> [Value]");
             Console.WriteLine("    </PropName> [Value] </PropValue> [Value]");
             Console.WriteLine();
@@ -1072,8 +1082,8 @@ namespace UploadTdpToServer
 
                 for (int cntr = 0; cntr < scStrings.Length; cntr++)
                 {
-                    //This means this was an expires date that needs to get rejoined to the preceding cookie value string
-                    if (scStrings[cntr].IndexOf("expires=", StringComparison.OrdinalIgnoreCase) > 0 && (cntr + 2) < scStrings.Length)
+                    //This element holds an expires date whose tail was split off into the next element; rejoin them when there is a next one
+                    if (scStrings[cntr].IndexOf("expires=", StringComparison.OrdinalIgnoreCase) > 0 && (cntr + 1) < scStrings.Length)
                     {
                         //concatenate with next as they got split
                         cookieStrings.Add(scStrings[cntr] + "," + scStrings[cntr + 1]);
@@ -1962,11 +1972,10 @@ namespace UploadTdpToServer
 
                     if (folderTarget != null)
                     { 
-                        // This single-request path compares the folder case-sensitively, while the
-                        // chunked path ignores case. "user" only adds UploadToUser when chunked.
-                        if(folder == "User")
+                        // The folder is matched without regard to case, as in the chunked path.
+                        if (string.Compare(folder, "User", true) == 0)
                             formFields.Add("UploadToUser", folderTarget);
-                        else if (folder == "Project")
+                        else if (string.Compare(folder, "Project", true) == 0)
                             formFields.Add("UploadToProject", folderTarget);
                     }
 
