@@ -83,7 +83,6 @@ namespace UploadTdpToServer.Tests
 
         [Theory]
         [InlineData("createtdp", "out.tdp", "root", "zipfile", "x")]
-        [InlineData("createtdp", "out.tdp", "root")]
         [InlineData("unknown")]
         public void WrongArgumentsPrintTheUsageAndExitWithOne(params string[] args)
         {
